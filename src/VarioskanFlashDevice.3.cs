@@ -44,12 +44,47 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         [SuppressMessage("ReSharper", "IteratorNeverReturns"), SuppressMessage("ReSharper", "ConvertCastToNullable")]
         protected IEnumerable<WorkStatus> ProcessMeasurementFluoroPolarization(WorkState<Timeslice> state, CommandProcessingInfo processingInfo, MeasurementState measurementState)
         {
+            yield return StartWaitDurationTask(state, processingInfo, measurementState.SamplingTime);
+
+            // The common info gives the vertical reading; the horizontal one is read after it.
+            MeasurementResult result;
+            ulong tickCount;
+            int col, row, kinIter;
+            GetCommonMeasurementInfo(state.Args.CurrentTime, measurementState, out result, out tickCount, out col, out row, out kinIter);
+            MeasurementResult horizontalResult = GetMeasurementResult(measurementState);
+
+            int exc = measurementState.CurrentWavelength.ExcitationValue ?? 0;
+            int ems = measurementState.CurrentWavelength.EmissionValue ?? 0;
+            float gFactor = GetPolarizationGFactor(measurementState.MeasurementMethodInfo.MethodId);
+
+            string[] verticalData = GetMeaFormat2ResponseData(result.Saturated, (float)GetResultOutputValue(result), tickCount, (uint)row, (uint)col, (uint)kinIter, (uint)exc, (uint)ems, Polarization.Vertical, gFactor);
+            WriteResponseData(processingInfo.CommandInfo.CommandName, verticalData);
+            string[] horizontalData = GetMeaFormat2ResponseData(horizontalResult.Saturated, (float)GetResultOutputValue(horizontalResult), tickCount, (uint)row, (uint)col, (uint)kinIter, (uint)exc, (uint)ems, Polarization.Horizontal, gFactor);
+            WriteResponseData(processingInfo.CommandInfo.CommandName, horizontalData);
+
             yield return WorkStatus.Completed;
         }
 
         [SuppressMessage("ReSharper", "IteratorNeverReturns"), SuppressMessage("ReSharper", "ConvertCastToNullable")]
         protected IEnumerable<WorkStatus> ProcessMeasurementTrfDecay(WorkState<Timeslice> state, CommandProcessingInfo processingInfo, MeasurementState measurementState)
         {
+            yield return StartWaitDurationTask(state, processingInfo, measurementState.SamplingTime);
+
+            // One reading for each TRF timing of SET 8, its delay as the decay time.
+            foreach (TrfTimingItem trfTiming in _trfTimings)
+            {
+                MeasurementResult result;
+                ulong tickCount;
+                int col, row, kinIter;
+                GetCommonMeasurementInfo(state.Args.CurrentTime, measurementState, out result, out tickCount, out col, out row, out kinIter);
+
+                int exc = measurementState.CurrentWavelength.ExcitationValue ?? 0;
+                int ems = measurementState.CurrentWavelength.EmissionValue ?? 0;
+
+                string[] meaResponseData = GetMeaFormat3ResponseData(result.Saturated, (float)GetResultOutputValue(result), tickCount, (uint)row, (uint)col, (uint)kinIter, (uint)exc, (uint)ems, (uint)trfTiming.DelayTime);
+                WriteResponseData(processingInfo.CommandInfo.CommandName, meaResponseData);
+            }
+
             yield return WorkStatus.Completed;
         }
 

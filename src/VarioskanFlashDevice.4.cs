@@ -712,7 +712,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// time, then the shake state moves on to the next period. The loop ends once a period
         /// reaches the overall end time or no time is left.
         /// </summary>
-        private static IEnumerable<WorkStatus> DoProcessShake(WorkState<Timeslice> state)
+        private IEnumerable<WorkStatus> DoProcessShake(WorkState<Timeslice> state)
         {
 
             // extract parameters
@@ -729,6 +729,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // iterate over shake periods while shaking
             while (true)
             {
+                SetShakingStatus((ulong)GetDuration(state.Args.CurrentTime, endTime).TotalMilliseconds);
 
                 // estimate delta time by waiting for current shake duration to end
                 yield return StartWaitUntilTask(state, processingInfo, shakeState.TimedPeriodEndTime);
@@ -758,6 +759,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 shakeState.TimedPeriodEndTime = GetEndTime(shakeState.TimedPeriodEndTime, nextDuration);
             }
 
+            SetIdleStatus();
             yield return WorkStatus.Completed;
         }
 

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using MIP.Domain.Logger;
-
 using Brimerel.MIP.Platform.Core.Extensions;
-using Brimerel.MIP.Reader.Simulator.Extensions;
 
-using Brimerel.MIP.Reader.Simulator.Emulation;
 using Brimerel.MIP.Reader.Simulator.Interfaces;
 using Brimerel.MIP.Reader.Simulator.Support;
 
@@ -85,7 +81,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <returns></returns>
         private bool ValidateFilter(IWavelengthSelector selector)
         {
-            if (selector.SelectorType == WavelengthSelectorType.Filter)
+            if (selector.SelectorType == SelectorType.Filter)
             {
                 foreach (int position in selector.GetValues())
                 {
@@ -225,7 +221,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     }
                 case DataSize.Word:
                     {
-                        uint value = ReadInternalMemoryWord(memoryAddress);
+                        ushort value = ReadInternalMemoryWord(memoryAddress);
                         return GetReaWordResponseData(value);
                     }
                 default:
@@ -971,6 +967,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             CommandProcessingInfo processingInfo = (CommandProcessingInfo)state.Context;
             DispensingState dispensingState = (DispensingState)processingInfo.Context;
 
+            SetDispensingStatus();
             // Each pass of the outer loop starts a new well group; the inner do-while then fills
             // it with up to WellGroupSize active wells. Example: with a group size of 4 and 10
             // active wells, the groups hold 4, 4 and 2 wells.
@@ -1008,6 +1005,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                        dispensingState.WellIterator.MoveNextPoint());
             }
 
+            SetIdleStatus();
             yield return WorkStatus.Completed;
         }
 

@@ -795,8 +795,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
             else
             {
-                processingInfo.WorkIterator = CreateWorkIterator(DoProcessWaiCommand, processingInfo);
-                // The context carries the timer index for DoProcessWaiCommand across later
+                processingInfo.WorkIterator = CreateWorkIterator(ProcessTimerWait, processingInfo);
+                // The context carries the timer index for ProcessTimerWait across later
                 // timeslices.
                 processingInfo.Context = requestTimerIndex;
                 return ProcessIterativeCommand(processingInfo, timeslice);

@@ -21,7 +21,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// Runs the whole well group once per kinetic iteration, resetting the well iterator to the
         /// group start each time so every cycle reads the same wells.
         /// </summary>
-        private static IEnumerable<WorkStatus> CreateProcessKineticIterationsTask(WorkState<Timeslice> state, object context, object args)
+        private IEnumerable<WorkStatus> CreateProcessKineticIterationsTask(WorkState<Timeslice> state, object context, object args)
         {
             var processingInfo = (CommandProcessingInfo)context;
             var measurementState = (MeasurementState)args;
@@ -133,8 +133,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             // Waits for the end time reported by GetTimerStatus, measured against the timeslice
-            // clock rather than wall-clock time.
+            // clock rather than wall-clock time. Timer ids are 1-based in the status report.
+            SetWaitingTimerStatus((uint)(timerId + 1), (ulong)remaining.TotalMilliseconds);
             yield return StartWaitUntilTask(state, processingInfo, endTime);
+            SetIdleStatus();
             yield return WorkStatus.Complete;
         }
 

@@ -269,6 +269,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             MeasurementState measurementState = (MeasurementState)processingInfo.Context;
 
+            SetMeasuringStatus();
             while (measurementState.WellIterator.MoveNextPoint())
             {
                 // The child task reads WellGroupStart, so it must be set before the task starts.
@@ -276,7 +277,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                 yield return
                     state.StartChildTask(
-                        new TaskCreator<BrimerelDevice.Timeslice>(CreateProcessAllKineticIterationsTask), processingInfo, measurementState);
+                        new TaskCreator<BrimerelDevice.Timeslice>(CreateProcessKineticIterationsTask), processingInfo, measurementState);
             }
 
             // Warnings gathered across all groups are reported only after the last group, and only
@@ -286,6 +287,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 BrimerelDevice.SetStatusCode(processingInfo, measurementState.Warnings[0]);
             }
 
+            SetIdleStatus();
             yield return WorkStatus.Completed;
         }
 

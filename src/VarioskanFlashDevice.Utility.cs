@@ -6,7 +6,6 @@ using System.Linq;
 using Brimerel.MIP.Reader.Simulator;
 using Brimerel.MIP.Reader.Simulator.Interfaces;
 using Brimerel.MIP.Reader.Simulator.Support;
-using Brimerel.MIP.Reader.Simulator.Support.Extensions;
 
 namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 {
@@ -604,242 +603,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
         }
 
-        /// <summary>
-        /// Creates enumerable of <see cref="WorkStatus"/> that processes all measurement steps for a kinetic measurement, resulting from
-        /// the combination of <see cref="WavelengthItem"/>s, <see cref="MeasurementMethodStep"/>s, and the
-        /// number of measurement <see cref="Iteration"/>s.
-        /// </summary>
-        /// <param name="state">The task state enabling signalling various work statuses.</param>
-        /// <param name="context">The non-<see langword="null"/> context, holding the <see cref="CommandProcessingInfo"/>.</param>
-        /// <param name="args">The mandatory arguments, holding the <see cref="MeasurementState"/>.</param>
-        /// <returns>An <see cref="IEnumerable{WorkStatus}"/> indicating the various statuses of the underlying task
-        /// that processes all measurement steps for all measurement well points for all wells for the current wavelength
-        /// pair of the current method step of the current iteration of the kinetic measurement.</returns>
-        private static IEnumerable<WorkStatus> CreateProcessAllKineticIterationsTask(WorkState<BrimerelDevice.Timeslice> state, object context, object args)
-        {
-            var processingInfo = (BrimerelDevice.CommandProcessingInfo) context;
-            var measurementState = (MeasurementState) args;
-
-            // Starts from the stored iteration rather than zero, so the loop resumes where the
-            // iteration info left off.
-            for (var iteration = measurementState.IterationInfo.Iteration;
-                 iteration < measurementState.IterationCount;
-                 iteration++)
-            {
-                // wait before measurement starts
-                if (!measurementState.IterationInfo.PerformedInitialDelay)
-                {
-                    measurementState.IterationInfo.PerformedInitialDelay = true;
-                    yield return BrimerelDevice.StartWaitDurationTask(state, processingInfo, measurementState.IterationInfo.IterationInitialDelay);
-                }
-
-                // calculate interval start time
-                TimeSpan intervalRemainder;
-                // Interval timing applies only for a positive interval duration; zero would make
-                // the modulo below yield NaN.
-                var intervalStartTimeUsable = IsIntervalTimingEnabled(measurementState.IterationInfo.IntervalDuration);
-                if (intervalStartTimeUsable)
-                {
-                    // The remainder is the offset of the reference time within the current
-                    // interval; after the iteration the wait is computed so the next iteration
-                    // starts at the same offset. Example: interval 1000 ms, reference 2300 ms
-                    // gives remainder 300 ms.
-                    var intervalFractionalMs = measurementState.ReferenceTime.TotalMilliseconds % measurementState.IterationInfo.IntervalDuration.TotalMilliseconds;
-                    intervalRemainder = TimeSpan.FromMilliseconds(intervalFractionalMs);
-                }
-                else
-                {
-                    intervalRemainder = TimeSpan.Zero;
-                }
-
-                // setup methodstep
-                yield return state.StartChildTask(SetupForMethodStep, processingInfo, measurementState);
-
-                var methodStepMeasurementCountDone = false;
-                foreach (var wavelength in measurementState.Wavelengths)
-                {
-                    // process timings
-                    if (measurementState.IterationInfo.IterationTimings.First.Value.GenerateTimings)
-                    {
-                        // generate timings
-                        measurementState.IterationInfo.AddTiming(measurementState.ReferenceTime);
-                    }
-
-                    // filter measurements: prepare filters
-                    if (IsFilterMeasurement(wavelength) && (measurementState.WellGroupSize == 1) && !methodStepMeasurementCountDone)
-                    {
-                        // Only apply warm-up delay for flash devices.
-                        if (measurementState.DeviceTechnology == MeasurementTechnology.Flash)
-                        {
-                            // wavelength filter warmup time
-                            yield return BrimerelDevice.StartWaitDurationTask(state, processingInfo, measurementState.WavelengthWarmupTime);
-                        }
-                    }
-
-                    // wavelength scanning movements: move to start
-                    var hasWavelengthScanningMeasurement = IsWavelengthScanning(wavelength);
-
-                    if (hasWavelengthScanningMeasurement)
-                    {
-                        // move to start wavelength position
-                        // start = -rangesize/2, end = rangesize/2, move to scanStart
-                        var step = wavelength.Excitation != null ? wavelength.Excitation.ScanStepSize : wavelength.Emission.ScanStepSize;
-                        var distance = wavelength.Excitation != null ?
-                            (wavelength.Excitation.ScanEnd - wavelength.Excitation.ScanStart) / 2 :
-                            (wavelength.Emission.ScanEnd - wavelength.Emission.ScanStart) / 2;
-
-                        // X counts down from half the range toward zero and Y counts up toward the
-                        // half range. Example: start 400, end 500 gives distance 50; with step 20,
-                        // X ends at -10 and Y stays 50.
-                        measurementState.TempWavelength = new Point(distance, distance);
-
-                        // start
-                        while (measurementState.TempWavelength.X > 0)
-                        {
-                            measurementState.TempWavelength.X -= step;
-                        }
-                        // end
-                        while (measurementState.TempWavelength.Y < distance)
-                        {
-                            measurementState.TempWavelength.Y += step;
-                        }
-                    }
-
-                    var optMeasurement = true;
-
-                    while (optMeasurement)
-                    {
-                        // start measurement movement
-                        bool wellChanged;
-
-                        if (hasWavelengthScanningMeasurement)
-                        {
-                            // Set before the Reset so the grouping result is reset after the first
-                            // scan pass, even if the do-loop exits before assigning it.
-                            wellChanged = true;    // Treat the first point as if the well has been changed.
-
-                            // lenght of movement is only one position or one range where all points are measured
-                            measurementState.WellPointIterator.Reset(); // well point
-
-                            // only measure if back to start point or at the end
-                            if ((measurementState.TempWavelength.X == 0) || (measurementState.TempWavelength.Y == measurementState.TempWavelength.X))
-                            {
-                                optMeasurement = false;
-                            }
-                        }
-
-                        // For scanning, exactly one point is processed per pass; otherwise all
-                        // active points of all wells are processed until MoveNextMeasurementPoint
-                        // reports none left.
-                        do                              // foreach measurement point per wavelength
-                        {
-                            // check if measurement done? -> next wavelength
-                            if (!MoveNextMeasurementPoint(measurementState, out wellChanged))
-                            {
-                                optMeasurement = false;
-                                break;
-                            }
-
-                            // filter measurements: prepare filters
-                            if (IsFilterMeasurement(wavelength) && (measurementState.WellGroupSize > 1) && !methodStepMeasurementCountDone && wellChanged)
-                            {
-                                // Only apply warm-up delay for flash devices.
-                                if (measurementState.DeviceTechnology == MeasurementTechnology.Flash)
-                                {
-                                    yield return BrimerelDevice.StartWaitDurationTask(state, processingInfo, measurementState.WavelengthWarmupTime);
-                                }
-                            }
-
-                            yield return state.StartChildTask(CreateProcessWavelengthTask, processingInfo, measurementState);
-
-                            //if wavelength scanning -> move to next point
-                            if (hasWavelengthScanningMeasurement)
-                            {
-                                break;
-                            }
-                        }
-                        while (true);
-
-                        //if wavelength scanning -> move to next point
-                        if (hasWavelengthScanningMeasurement)
-                        {
-                            // Moving the last single unit is special-cased so X can land exactly
-                            // on one-step-below values.
-                            if (measurementState.TempWavelength.X > 0)
-                            {
-                                measurementState.TempWavelength.X -= measurementState.TempWavelength.X == 1 ?
-                                    1 : wavelength.Excitation != null ? wavelength.Excitation.ScanStepSize : wavelength.Emission.ScanStepSize;
-                            }
-
-                            // Y is first reset to the step (or to ScanMax at ScanMax - 1) and then
-                            // X is added, so Y tracks the remaining countdown plus one step.
-                            if (measurementState.TempWavelength.Y < CommandProcessingInfo.ScanMax)
-                            {
-                                measurementState.TempWavelength.Y = measurementState.TempWavelength.Y == CommandProcessingInfo.ScanMax - 1 ?
-                                    CommandProcessingInfo.ScanMax : wavelength.Excitation != null ? wavelength.Excitation.ScanStepSize : wavelength.Emission.ScanStepSize;
-                                measurementState.TempWavelength.Y += measurementState.TempWavelength.X;
-                            }
-                        }
-                        else
-                        {
-                            break;
-                        }
-
-                        if (wellChanged)
-                        {
-                            // Linear grouping is restarted at each well change so grouped results
-                            // do not span wells.
-                            measurementState.IterationInfo.LinearGroupingResult.Reset();
-                        }
-                    }   // end foreach measurement point per wavelength
-
-                    if (hasWavelengthScanningMeasurement)
-                    {
-                        if (measurementState.IterationInfo.CartesianGroupingResult.EndOfGroup())
-                        {
-                            measurementState.IterationInfo.CartesianGroupingResult.Reset();
-                        }
-
-                        if (measurementState.IterationInfo.LinearGroupingResult.EndOfGroup())
-                        {
-                            measurementState.IterationInfo.LinearGroupingResult.Reset();
-                        }
-                    }
-
-                    // filter measurements: prepare filters
-                    methodStepMeasurementCountDone = measurementState.IterationInfo.MethodStep.MeasurementCountPerWell != 0;
-                }   // end foreach wavelength
-
-                measurementState.IterationInfo.Advance();
-
-                // No interval wait follows the last iteration.
-                if (measurementState.IterationInfo.Iteration >= measurementState.IterationCount)
-                {
-                    break;
-                }
-
-                if (intervalStartTimeUsable)
-                {
-                    // wait to start interval A
-                    // calculate interval start time
-                    var intervalFractionalMs = measurementState.ReferenceTime.TotalMilliseconds % measurementState.IterationInfo.IntervalDuration.TotalMilliseconds;
-                    var intervalElapsedTime = TimeSpan.FromMilliseconds(intervalFractionalMs);
-                    // If the iteration ran past the interval boundary the difference goes
-                    // negative, so one full interval is added. Example: remainder 300 ms, elapsed
-                    // offset 800 ms gives -500 ms, plus 1000 ms is a 500 ms wait.
-                    var intervalTimeToWait = intervalRemainder - intervalElapsedTime;
-                    if (intervalTimeToWait < TimeSpan.Zero)
-                    {
-                        intervalTimeToWait += measurementState.IterationInfo.IntervalDuration;
-                    }
-
-                    yield return BrimerelDevice.StartWaitDurationTask(state, processingInfo, intervalTimeToWait);
-                }
-            }
-
-            yield return WorkStatus.Success;
-        }
-        private static IEnumerable<WorkStatus> CreateProcessAllWellsTask(WorkState<BrimerelDevice.Timeslice> state, object context, object args)
+        private IEnumerable<WorkStatus> CreateProcessAllWellsTask(WorkState<BrimerelDevice.Timeslice> state, object context, object args)
         {
             var processingInfo = (BrimerelDevice.CommandProcessingInfo) context;
             var measurementState = (MeasurementState) args;
@@ -852,7 +616,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 var well = measurementState.WellIterator.CurrentPoint;
                 if (measurementState.MeasurementPoints.ContainsActiveMeasurementPoints(well.X, well.Y))
                 {
+                    // DME dispenses into the well before it is measured; reports kept for the end
+                    // of the measurement are written after it.
+                    var dispenseReports = new List<string[]>();
+                    yield return state.StartChildTask(CreateProcessDispensesTask, processingInfo, dispenseReports);
                     yield return state.StartChildTask(CreateProcessAllMeasurementPointsTask, processingInfo, measurementState);
+                    foreach (var dispenseReport in dispenseReports)
+                    {
+                        WriteResponseData(processingInfo.CommandInfo.CommandName, dispenseReport);
+                    }
                     measurementState.CurrentWellCount++;
 
                     // Stops after WellGroupSize measured wells; inactive wells do not count toward
@@ -898,32 +670,6 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             yield return WorkStatus.Success;
         }
-        private static IEnumerable<WorkStatus> CreateProcessAllWavelengthsTask(WorkState<BrimerelDevice.Timeslice> state, object context, object args)
-        {
-            var processingInfo = (BrimerelDevice.CommandProcessingInfo) context;
-            var measurementState = (MeasurementState) args;
-
-            // process timings
-            if (measurementState.IterationInfo.IterationTimings.First.Value.GenerateTimings)
-            {
-                measurementState.IterationInfo.AddTiming(measurementState.ReferenceTime);
-            }
-
-            // filter measurements: prepare filters
-            if (IsFilterMeasurement(measurementState.Wavelength)
-                && !measurementState.IterationInfo.MethodStepMeasurementCountDone)
-            {
-                // Only apply warm-up delay for flash devices.
-                if (measurementState.DeviceTechnology == MeasurementTechnology.Flash)
-                {
-                    // wavelength filter warmup time
-                    yield return BrimerelDevice.StartWaitDurationTask(state, processingInfo, measurementState.WavelengthWarmupTime);
-                }
-            }
-
-            yield return state.StartChildTask(CreateProcessWavelengthTask, processingInfo, measurementState);
-        }
-
         private static IEnumerable<WorkStatus> CreateProcessWavelengthTask(WorkState<BrimerelDevice.Timeslice> state, object context, object args)
         {
             var processingInfo = (BrimerelDevice.CommandProcessingInfo) context;
