@@ -121,6 +121,8 @@ namespace VarioskanFlashSimulator.Tests
             using (SimulatorRunner runner = new SimulatorRunner())
             {
                 folder = runner.Folder;
+                runner.Simulator.SetProperty("Other", "value");
+                Assert.Equal("value", runner.Simulator.GetProperty("Other"));
                 Assert.Equal(runner.Folder, runner.Simulator.GetProperty(IntervalSimulator.ConfigurationFolderProperty));
                 runner.Send("TIM 2024-05-06 07:08:09", "LFI 3 485 20 Blue 2024-01-02 10:00:00", "PAR 1 2 30 0 0 0 0 0 0 0 0", "SET 7 3 5 6 7 8 9");
             }
