@@ -56,10 +56,7 @@ namespace Brimerel.MIP.Reader.Simulator
         /// </summary>
         protected virtual void InitializeState()
         {
-            for (int index = 0; index < _timerEndTimes.Length; index++)
-            {
-                _timerEndTimes[index] = DateTime.MinValue;
-            }
+            Array.Fill(_timerEndTimes, DateTime.MinValue);
         }
 
         /// <summary>
@@ -112,8 +109,9 @@ namespace Brimerel.MIP.Reader.Simulator
 
         protected void CreateTimers(int count)
         {
+            // Only the timers are stopped here: the device's whole InitializeState runs at start.
             _timerEndTimes = new DateTime[count];
-            InitializeState();
+            Array.Fill(_timerEndTimes, DateTime.MinValue);
         }
 
         protected bool IsValidTimer(int index)

@@ -70,7 +70,7 @@ namespace Brimerel.MIP.Reader.Simulator
             yield return state.StartChildTask(taskCreator, context, args);
 
             taskInfo.SetResult(state.Args.CurrentTime <= endTime);
-            yield return state.StartChildTask((childState, childContext, childArgs) => WaitUntil(childState, endTime), context, null);
+            yield return StartWaitUntilTask(state, (CommandProcessingInfo)context, endTime);
             yield return WorkStatus.Complete;
         }
 
