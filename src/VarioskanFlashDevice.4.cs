@@ -254,7 +254,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 CopyDispenserInfo(dispenserInfo, effectiveDispenserInfo);
             }
 
-            effectiveDispenserInfo.TipPosition = GetEffectiveTipPositionValue(dispenser, dispenserInfo.TipPosition);
+            effectiveDispenserInfo.TipPosition = GetEffectiveTipPositionValue(dispenser, effectiveDispenserInfo.TipPosition);
             return effectiveDispenserInfo;
         }
 

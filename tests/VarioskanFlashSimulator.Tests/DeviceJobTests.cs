@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -57,6 +58,19 @@ namespace VarioskanFlashSimulator.Tests
             }, changed.Where(line => line.StartsWith("REP 4")));
             Assert.Contains("REP 4 2 30 1000 1100 1500 1000 1000 40 3 7 2024-05-06 07:08:09", afterReset);
             Assert.Contains("REP 4 3 20 1000 1100 1500 1000 1000 40 2 0 2000-01-01 00:00:00", afterReset);
+        }
+
+        [Fact]
+        public void Rep4_ReportsAModuleWithoutParametersAtItsOwnTipPosition()
+        {
+            string configurationFile = Path.GetTempFileName();
+            File.WriteAllText(configurationFile, "[DispenserModules]\r\n1 1 1\r\n4 2 2\r\n");
+            DeviceRunner runner = new DeviceRunner(configurationFile);
+
+            List<string> lines = runner.Run("REP 4");
+
+            Assert.Equal("REP 4 4 0 0 0 0 0 0 0 2", string.Join(" ", DeviceRunner.DataOf(lines, "REP")[1].Take(11)));
+            Assert.Equal("REP END 0", lines.Last());
         }
 
         [Fact]
