@@ -39,23 +39,23 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // All masks are parsed and range-checked before the point array is touched. A bad
             // argument therefore returns Error and leaves the current selection unchanged.
             List<bool[]> payloadArray = new List<bool[]>();
-            for (int yIndex = 2;
-                yIndex < processingInfo.CommandInfo.Arguments.Length;
-                ++yIndex)
+            for (int argIndex = 2;
+                argIndex < processingInfo.CommandInfo.Arguments.Length;
+                ++argIndex)
             {
                 bool[] columnValues;
-                if (!TryParseHexMask(processingInfo.CommandInfo.Arguments[yIndex], out columnValues))
+                if (!TryParseHexMask(processingInfo.CommandInfo.Arguments[argIndex], out columnValues))
                 {
                     return CommandProcessorStatus.Error;
                 }
                 payloadArray.Add(columnValues);
             }
 
-            MeasurementPointArray context = _measurementPoints;
+            MeasurementPointArray measurementPoints = _measurementPoints;
             // xOffset is uint, so this sum is computed without a negative case. Each hex mask
             // fills one column, starting at xOffset. For example, xOffset 10 with three masks
             // writes columns 10, 11 and 12, so MeasurementPointCountX must be at least 13.
-            if (xOffset + payloadArray.Count > context.MeasurementPointCountX)
+            if (xOffset + payloadArray.Count > measurementPoints.MeasurementPointCountX)
             {
                 return CommandProcessorStatus.Error;
             }
@@ -64,7 +64,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 // Only set bits must fit within the Y range. A mask can be longer than
                 // MeasurementPointCountY if its extra entries are false. For example, a mask whose
                 // last true entry is at index 7 needs MeasurementPointCountY of at least 8.
-                if (Array.LastIndexOf(arrayY, true) >= context.MeasurementPointCountY)
+                if (Array.LastIndexOf(arrayY, true) >= measurementPoints.MeasurementPointCountY)
                 {
                     return CommandProcessorStatus.Error;
                 }
@@ -75,15 +75,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // outside the range keep their values.
             if (ConvertToBoolean(isAdditiveExclusion))
             {
-                context.ClearAll();
+                measurementPoints.ClearAll();
             }
             // The counter starts at xOffset and steps once per mask, which matches the bound check
             // above.
-            int y = (int)xOffset;
+            int column = (int)xOffset;
             foreach (bool[] arrayY in payloadArray)
             {
-                context.SetColumnValues(y, arrayY);
-                ++y;
+                measurementPoints.SetColumnValues(column, arrayY);
+                ++column;
             }
 
             return CommandProcessorStatus.Done;
@@ -414,37 +414,37 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return CommandProcessorStatus.Error;
             }
 
-            uint decodedLiquidEmpty;
+            uint decodedSlope;
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[2], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                out decodedLiquidEmpty))
+                out decodedSlope))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            uint decodedPreVolume;
+            uint decodedStartSpeed;
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[3], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                out decodedPreVolume))
+                out decodedStartSpeed))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            uint decodedMainVolume;
+            uint decodedTopSpeed;
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[4], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedMainVolume))
+                                out decodedTopSpeed))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            uint decodedLiquidTemperature;
+            uint decodedAspirateSpeed;
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[5], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedLiquidTemperature))
+                                out decodedAspirateSpeed))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            uint decodedFlowRate;
+            uint decodedCutoffSpeed;
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[6], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                out decodedFlowRate))
+                out decodedCutoffSpeed))
             {
                 return CommandProcessorStatus.Error;
             }
@@ -456,8 +456,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return CommandProcessorStatus.Error;
             }
 
-            DispenserInfo oDispenserInfo = GetDispenserParameters((int)decodedDispenserId);
-            if (oDispenserInfo == null)
+            DispenserInfo dispenserInfo = GetDispenserParameters((int)decodedDispenserId);
+            if (dispenserInfo == null)
             {
                 throw new CriticalDeviceException("Cannot find current dispenser parameters.");
             }
@@ -467,12 +467,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             DateTime usedTime = GetInternalClock(timeslice.CurrentTime);
 
             SetDispenserInfo(
-                oDispenserInfo,
-                (int)decodedLiquidEmpty,
-                (int)decodedPreVolume,
-                (int)decodedMainVolume,
-                (int)decodedLiquidTemperature,
-                (int)decodedFlowRate,
+                dispenserInfo,
+                (int)decodedSlope,
+                (int)decodedStartSpeed,
+                (int)decodedTopSpeed,
+                (int)decodedAspirateSpeed,
+                (int)decodedCutoffSpeed,
                  usedTime );
 
             return CommandProcessorStatus.Done;
@@ -530,7 +530,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private bool ValidateShaArguments(String[] args)
         {
-            // SHA takes frequency, amplitude, time, repeats, repeat delay and mode, in that order.
+            // SHA takes duration, on-time, off-time, diameter, speed and mode, in that order.
             if (args.Length != 6)
             {
                 return false;
@@ -539,39 +539,39 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         }
         private CommandProcessorStatus ProcessShaCommand(CommandProcessingInfo processingInfo, bool continuation, Timeslice timeslice)
         {
-            ulong decodedFrequency;
+            ulong decodedDuration;
             if (!ulong.TryParse(processingInfo.CommandInfo.Arguments[0], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedFrequency))
+                                out decodedDuration))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            ulong decodedAmplitude;
+            ulong decodedOnTime;
             if (!ulong.TryParse(processingInfo.CommandInfo.Arguments[1], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedAmplitude))
+                                out decodedOnTime))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            ulong decodedTime;
+            ulong decodedOffTime;
             if (!ulong.TryParse(processingInfo.CommandInfo.Arguments[2], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedTime))
+                                out decodedOffTime))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            // Parsing as byte limits repeats and repeat delay to 0 to 255. The checks below then
+            // Parsing as byte limits diameter and speed to 0 to 255. The checks below then
             // reject 0, so both end up between 1 and 255.
-            byte decodedRepeats;
+            byte decodedDiameter;
             if (!byte.TryParse(processingInfo.CommandInfo.Arguments[3], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedRepeats))
+                                out decodedDiameter))
             {
                 return CommandProcessorStatus.Error;
             }
 
-            byte decodedRepeatDelay;
+            byte decodedSpeed;
             if (!byte.TryParse(processingInfo.CommandInfo.Arguments[4], NumberStyles.Integer, CultureInfo.InvariantCulture,
-                                out decodedRepeatDelay))
+                                out decodedSpeed))
             {
                 return CommandProcessorStatus.Error;
             }
@@ -582,41 +582,41 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return CommandProcessorStatus.Error;
             }
 
-            if (decodedRepeats < 1)
+            if (decodedDiameter < 1)
             {
                 return CommandProcessorStatus.Error;
             }
 
-            if (decodedRepeatDelay < 1)
+            if (decodedSpeed < 1)
             {
                 return CommandProcessorStatus.Error;
             }
 
-            TimeSpan frequency = ConvertToTimeSpan(decodedFrequency);
-            TimeSpan amplitude = ConvertToTimeSpan(decodedAmplitude);
-            TimeSpan requestTime = ConvertToTimeSpan(decodedTime);
+            TimeSpan duration = ConvertToTimeSpan(decodedDuration);
+            TimeSpan onTime = ConvertToTimeSpan(decodedOnTime);
+            TimeSpan offTime = ConvertToTimeSpan(decodedOffTime);
 
             // Background shaking only stores its parameters and completes at once. Any other mode
             // drops the stored background parameters and runs as an iterative command.
             if (requestShakeMode == ShakeMode.Background)
             {
                 _backgroundShakeParameters = new ShakeParameters(
-                    frequency,
-                    amplitude,
-                    requestTime,
-                    decodedRepeats,
-                    decodedRepeatDelay,
+                    duration,
+                    onTime,
+                    offTime,
+                    decodedDiameter,
+                    decodedSpeed,
                     requestShakeMode);
             }
             else
             {
                 _backgroundShakeParameters = null;
                 ShakeState context = GetShakeState(
-                    frequency,
-                    amplitude,
-                    requestTime,
-                    decodedRepeats,
-                    decodedRepeatDelay,
+                    duration,
+                    onTime,
+                    offTime,
+                    decodedDiameter,
+                    decodedSpeed,
                     requestShakeMode);
                 // The iterator and its context must both be set before ProcessIterativeCommand
                 // runs, because ContinueShaCommand resumes from them on later timeslices.

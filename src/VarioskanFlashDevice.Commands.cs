@@ -32,9 +32,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             {
                 string name;
                 string value;
-                bool emptyParameter;
+                bool separator;
 
-                GetParameterInfo(parameter, out name, out value, out emptyParameter);
+                GetParameterInfo(parameter, out name, out value, out separator);
 
                 parameterNames.Add(name);
             }
@@ -759,9 +759,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             string parameterName;
             string parameterValue;
 
-            bool emptyParameter;
+            bool separator;
 
-            GetParameterInfo(processingInfo.CommandInfo.Arguments[0], out parameterName, out parameterValue, out emptyParameter);
+            GetParameterInfo(processingInfo.CommandInfo.Arguments[0], out parameterName, out parameterValue, out separator);
 
             // The name must be non-empty and contain no space. Otherwise the command is ignored.
             if (parameterName == string.Empty)
@@ -774,8 +774,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return BrimerelDevice.CommandProcessorStatus.Success;
             }
 
-            // The command continues only when GetParameterInfo sets emptyParameter to true.
-            if (!emptyParameter)
+            // The command continues only when the argument holds a separator.
+            if (!separator)
             {
                 return BrimerelDevice.CommandProcessorStatus.Success;
             }

@@ -31,11 +31,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             double resultValue = GetResultOutputValue(result);
             // A wavelength without an emission value is reported as emission 0.
-            int temboEm = measurementState.CurrentWavelength.EmissionValue ?? 0;
+            int ems = measurementState.CurrentWavelength.EmissionValue ?? 0;
 
             // Row, column and iteration are cast to uint unchecked, so a negative value would wrap
             // to a large number in the reply.
-            string[] meaResponseData = GetMeaFormat0ResponseData(result.Saturated, (float)resultValue, tickCount, (uint)row, (uint)col, (uint)kinIter, (uint)temboEm);
+            string[] meaResponseData = GetMeaFormat0ResponseData(result.Saturated, (float)resultValue, tickCount, (uint)row, (uint)col, (uint)kinIter, (uint)ems);
             WriteResponseData(processingInfo.CommandInfo.CommandName, meaResponseData);
 
             yield return WorkStatus.Completed;

@@ -227,10 +227,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 state.Args.CurrentTime,
                 measurementState,
                 out var finalResult,
-                out var eventCounter,
-                out var do2,
-                out var do1,
-                out var doe);
+                out var tickCount,
+                out var column,
+                out var row,
+                out var kineticIteration);
 
             // The fluorescence path sends GetResultOutputValue(finalResult). The photometric path
             // sends finalResult.Value directly.
@@ -241,9 +241,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             var exc = measurementState.CurrentWavelength.ExcitationValue ?? 0;
             var ems = measurementState.CurrentWavelength.EmissionValue ?? 0;
 
-            // The arguments are passed as do1, do2, doe. This differs from the out order, which is
-            // do2, do1, doe.
-            var data = GetMeaFormat1ResponseData(finalResult.Saturated, (float)value, eventCounter, (uint)do1, (uint)do2, (uint)doe, (uint)exc, (uint)ems);
+            // The arguments are passed as row, column, kineticIteration. This differs from the out
+            // order, which is column, row, kineticIteration.
+            var data = GetMeaFormat1ResponseData(finalResult.Saturated, (float)value, tickCount, (uint)row, (uint)column, (uint)kineticIteration, (uint)exc, (uint)ems);
             WriteResponseData(processingInfo.CommandInfo.CommandName, data);
 
             yield return WorkStatus.Completed;
@@ -259,16 +259,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 state.Args.CurrentTime,
                 measurementState,
                 out var finalResult,
-                out var eventCounter,
-                out var do2,
-                out var do1,
-                out var doe);
+                out var tickCount,
+                out var column,
+                out var row,
+                out var kineticIteration);
 
             // A wavelength with no excitation value is reported as 0. Photometric responses use
             // format 0, which carries no emission value.
             var exc = measurementState.CurrentWavelength.ExcitationValue ?? 0;
 
-            var data = GetMeaFormat0ResponseData(finalResult.Saturated, (float)finalResult.Value, eventCounter, (uint)do1, (uint)do2, (uint)doe, (uint)exc);
+            var data = GetMeaFormat0ResponseData(finalResult.Saturated, (float)finalResult.Value, tickCount, (uint)row, (uint)column, (uint)kineticIteration, (uint)exc);
             WriteResponseData(processingInfo.CommandInfo.CommandName, data);
 
             yield return WorkStatus.Completed;

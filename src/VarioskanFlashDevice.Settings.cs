@@ -323,23 +323,23 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return false;
             }
 
-            uint time1;
-            if (!uint.TryParse(args[startIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out time1))
+            uint delayTime;
+            if (!uint.TryParse(args[startIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out delayTime))
             {
                 trfTiming = null;
                 argsParsed = 0;
                 return false;
             }
 
-            uint time2;
-            if (!uint.TryParse(args[startIndex + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out time2))
+            uint integrationTime;
+            if (!uint.TryParse(args[startIndex + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out integrationTime))
             {
                 trfTiming = null;
                 argsParsed = 0;
                 return false;
             }
 
-            trfTiming = new TrfTimingItem((int)time1, (int)time2);
+            trfTiming = new TrfTimingItem((int)delayTime, (int)integrationTime);
             argsParsed = 2;
             return true;
         }
@@ -828,18 +828,18 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// </summary>
         private static TimeSpan GetShakeDuration(TimeSpan duration, TimeSpan cycleDuration, bool roundUpwards)
         {
-            decimal r = DivideDuration(duration, cycleDuration);
-            decimal ms;
+            decimal cycles = DivideDuration(duration, cycleDuration);
+            decimal wholeCycles;
             if (roundUpwards)
             {
-                ms = Math.Ceiling(r);
+                wholeCycles = Math.Ceiling(cycles);
             }
             else
             {
-                ms = Math.Floor(r);
+                wholeCycles = Math.Floor(cycles);
             }
 
-            return MultiplyDuration(cycleDuration, ms);
+            return MultiplyDuration(cycleDuration, wholeCycles);
         }
 
         #endregion
@@ -876,15 +876,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             if (args.Length > 0)
             {
-                uint cmdTemp;
-                if (!uint.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out cmdTemp))
+                uint parsedTemperature;
+                if (!uint.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedTemperature))
                 {
                     temperature = null;
                     interval = null;
                     return false;
                 }
 
-                temperatureValue = cmdTemp;
+                temperatureValue = parsedTemperature;
             }
 
             if (args.Length > 1)
@@ -975,15 +975,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// </summary>
         private static bool TryParseDispenserList(string value, out int[] dispensers)
         {
-            uint numDispenser;
-            if (!uint.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out numDispenser))
+            uint dispenserDigits;
+            if (!uint.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out dispenserDigits))
             {
                 dispensers = null;
                 return false;
             }
 
             List<int> dispenserList = new List<int>();
-            uint numRemaining = numDispenser;
+            uint numRemaining = dispenserDigits;
             do
             {
                 // Digits come off the low end, so each one is inserted at the front to keep the

@@ -554,9 +554,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         {
             // Determine which calibrations that should be invalidated
             List<int> keysToRemove = new List<int>();
-            foreach (var x in _calibrations.Values)
+            foreach (var calibrationInfo in _calibrations.Values)
             {
-                int measurementMethodId = x.MeasurementMethodId;
+                int measurementMethodId = calibrationInfo.MeasurementMethodId;
                 if (measurementMethodId != currentMeasurementMethodId && !IsPersistentCalibration(measurementMethodId))
                 {
                     keysToRemove.Add(measurementMethodId);
@@ -795,19 +795,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             Timeslice timeslice)
         {
             // Parse cavity bool value
-            uint acType;
+            uint cavityValue;
             // Only the first argument has to be a valid unsigned integer. The second is parsed but
             // never checked, and neither value is used afterwards.
             if (!uint.TryParse(processingInfo.CommandInfo.Arguments[0], NumberStyles.Integer,
-                                CultureInfo.InvariantCulture, out acType))
+                                CultureInfo.InvariantCulture, out cavityValue))
             {
                 return CommandProcessorStatus.Failed;
             }
 
             // Parse well bool value
-            uint wpType;
+            uint wellValue;
             uint.TryParse(processingInfo.CommandInfo.Arguments[1], NumberStyles.Integer,
-                                CultureInfo.InvariantCulture, out wpType);
+                                CultureInfo.InvariantCulture, out wellValue);
 
             return CommandProcessorStatus.Completed;
         }

@@ -116,14 +116,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         private IEnumerable<WorkStatus> ProcessTimerWait(WorkState<Timeslice> state)
         {
             var processingInfo = (CommandProcessingInfo)state.Context;
-            // The command context is expected to hold the timer id as a boxed int; any other type
+            // The command context is expected to hold the timer index as a boxed int; any other type
             // throws here.
-            int timerId = (int)processingInfo.Context;
+            int timerIndex = (int)processingInfo.Context;
             bool expired = false;
             TimeSpan remaining = default(TimeSpan);
             DateTime endTime = default(DateTime);
 
-            GetTimerStatus(timerId, state.Args.CurrentTime, ref expired, ref remaining, ref endTime);
+            GetTimerStatus(timerIndex, state.Args.CurrentTime, ref expired, ref remaining, ref endTime);
             if (expired)
             {
                 SetStatusCode(processingInfo, TimerExpiredWarning);
@@ -134,7 +134,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             // Waits for the end time reported by GetTimerStatus, measured against the timeslice
             // clock rather than wall-clock time. Timer ids are 1-based in the status report.
-            SetWaitingTimerStatus((uint)(timerId + 1), (ulong)remaining.TotalMilliseconds);
+            SetWaitingTimerStatus((uint)(timerIndex + 1), (ulong)remaining.TotalMilliseconds);
             yield return StartWaitUntilTask(state, processingInfo, endTime);
             SetIdleStatus();
             yield return WorkStatus.Complete;

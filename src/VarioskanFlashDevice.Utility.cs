@@ -205,7 +205,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                        };
         }
 
-        private static DispenserInfo CreateDefaultDispenserInfo(int dispenserId, int slope, int startSpeed, int topSpeed, int aspirateSpeed, int cutoffSpeed, int syringerSize, int tipType, int tipPosition, int pullbackVolume, DateTime when)
+        private static DispenserInfo CreateDefaultDispenserInfo(int dispenserId, int slope, int startSpeed, int topSpeed, int aspirateSpeed, int cutoffSpeed, int syringeSize, int tipType, int tipPosition, int pullbackVolume, DateTime when)
         {
             return new DispenserInfo(dispenserId)
             {
@@ -214,7 +214,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 TopSpeed = topSpeed,
                 AspirateSpeed = aspirateSpeed,
                 CutoffSpeed = cutoffSpeed,
-                SyringeSize = syringerSize,
+                SyringeSize = syringeSize,
                 TipType = tipType,
                 TipPosition = tipPosition,
                 PullbackVolume = pullbackVolume,
@@ -277,37 +277,37 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return false;
             }
 
-            uint speed;
-            if (!uint.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out speed))
+            uint volume;
+            if (!uint.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out volume))
             {
                 return false;
             }
 
-            uint? tipVolumeLevel = null;
-            // Two arguments add one dispense without tip level; three add one with tip level.
+            uint? iteration = null;
+            // Two arguments add one dispense without iteration; three add one with iteration.
             if (args.Length == 2)
             {
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 return true; // there are no more arguments
             }
 
             if (args.Length > 2)
             {
-                uint tip;
-                if (!uint.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out tip))
+                uint parsedIteration;
+                if (!uint.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedIteration))
                 {
                     return false;
                 }
 
-                tipVolumeLevel = tip;
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                iteration = parsedIteration;
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 if (args.Length == 3)
                 {
                     return true; // there are no more valid argument triplets
                 }
             }
 
-            // Further dispenses are read as full triplets of syringe, speed and tip level. Lengths
+            // Further dispenses are read as full triplets of syringe, volume and iteration. Lengths
             // between triplet boundaries, such as 4 or 7, ignore the extra items and still return
             // true.
             if (args.Length >= 6)
@@ -317,19 +317,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     return false;
                 }
 
-                if (!uint.TryParse(args[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out speed))
+                if (!uint.TryParse(args[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out volume))
                 {
                     return false;
                 }
 
-                uint second;
-                if (!uint.TryParse(args[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out second))
+                uint parsedIteration;
+                if (!uint.TryParse(args[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedIteration))
                 {
                     return false;
                 }
 
-                tipVolumeLevel = second;
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                iteration = parsedIteration;
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 if (args.Length == 6)
                 {
                     return true; // there are no more valid argument triplets
@@ -343,19 +343,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     return false;
                 }
 
-                if (!uint.TryParse(args[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out speed))
+                if (!uint.TryParse(args[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out volume))
                 {
                     return false;
                 }
 
-                uint third;
-                if (!uint.TryParse(args[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out third))
+                uint parsedIteration;
+                if (!uint.TryParse(args[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedIteration))
                 {
                     return false;
                 }
 
-                tipVolumeLevel = third;
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                iteration = parsedIteration;
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 if (args.Length == 9)
                 {
                     return true; // there are no more valid argument triplets
@@ -369,19 +369,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     return false;
                 }
 
-                if (!uint.TryParse(args[10], NumberStyles.Integer, CultureInfo.InvariantCulture, out speed))
+                if (!uint.TryParse(args[10], NumberStyles.Integer, CultureInfo.InvariantCulture, out volume))
                 {
                     return false;
                 }
 
-                uint fourth;
-                if (!uint.TryParse(args[11], NumberStyles.Integer, CultureInfo.InvariantCulture, out fourth))
+                uint parsedIteration;
+                if (!uint.TryParse(args[11], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedIteration))
                 {
                     return false;
                 }
 
-                tipVolumeLevel = fourth;
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                iteration = parsedIteration;
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 if (args.Length == 12)
                 {
                     return true; // there are no more valid argument triplets
@@ -395,19 +395,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     return false;
                 }
 
-                if (!uint.TryParse(args[13], NumberStyles.Integer, CultureInfo.InvariantCulture, out speed))
+                if (!uint.TryParse(args[13], NumberStyles.Integer, CultureInfo.InvariantCulture, out volume))
                 {
                     return false;
                 }
 
-                uint fifth;
-                if (!uint.TryParse(args[14], NumberStyles.Integer, CultureInfo.InvariantCulture, out fifth))
+                uint parsedIteration;
+                if (!uint.TryParse(args[14], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedIteration))
                 {
                     return false;
                 }
 
-                tipVolumeLevel = fifth;
-                dispenses.Add(new DMEDispenseParm(syringeNumber, speed, tipVolumeLevel));
+                iteration = parsedIteration;
+                dispenses.Add(new DMEDispenseParm(syringeNumber, volume, iteration));
                 if (args.Length == 15)
                 {
                     return true; // there are no more valid argument triplets
@@ -788,14 +788,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // The pullback volume is optional; anything past index 10 is ignored.
             if (args.Length > 10)
             {
-                uint pull;
-                if (!uint.TryParse(args[10], NumberStyles.Integer, CultureInfo.InvariantCulture, out pull))
+                uint parsedPullbackVolume;
+                if (!uint.TryParse(args[10], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedPullbackVolume))
                 {
                     parsedArgs = null;
                     return false;
                 }
 
-                pullbackVolume = pull;
+                pullbackVolume = parsedPullbackVolume;
             }
 
             parsedArgs = CreateParsedPar1Arguments(dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, syringeSize, tipType, tipPosition, pullbackVolume);
