@@ -672,7 +672,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 else
                 {
                     // The raw value is converted with a scale of 10 rather than used directly.
-                    _targetTemperature = ConvertToDecimal(decodedTargetTemperature.Value, 10);
+                    _targetTemperature = ConvertToDecimal(decodedTargetTemperature.Value, TemperatureConversionFactor);
                 }
             }
 

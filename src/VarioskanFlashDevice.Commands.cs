@@ -587,9 +587,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return BrimerelDevice.CommandProcessorStatus.Success;
             }
 
-            // Under measurement method 2 the command only reports NoOperationWarning. Under other
-            // methods it returns Success with no state change.
-            if (_selectedMeasurementMethod == 2)
+            // Under the photometric method the command only reports NoOperationWarning. Under
+            // other methods it returns Success with no state change.
+            if (_selectedMeasurementMethod == PhotometricMeasurement)
             {
                 BrimerelDevice.SetStatusCode(processingInfo, NoOperationWarning);
                 return BrimerelDevice.CommandProcessorStatus.Success;

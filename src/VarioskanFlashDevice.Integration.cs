@@ -341,7 +341,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         protected void AddInternalFirmwareErrorLogEntry(DateTime timestamp, string moduleName, int lineNumber)
         {
             // Internal firmware errors are always logged with error code 1.
-            AddErrorLogEntry(1, timestamp, moduleName, lineNumber);
+            AddErrorLogEntry(InternalFirmwareError, timestamp, moduleName, lineNumber);
         }
 
         protected void TrimErrorLog()

@@ -147,7 +147,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             if (address == LumiSensFlagsAddress)
             {
                 // This is not representative of a LumiSens, it's just for demonstration purposes.
-                return 0xfa;
+                return LumiSensFlagsValue;
             }
 
             return base.ReadInternalMemoryByte(address);

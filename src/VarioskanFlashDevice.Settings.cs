@@ -113,9 +113,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private void ConfigureDispensers()
         {
-            AddDispenserModule(new DispenserModule(1, 1));
-            AddDispenserModule(new DispenserModule(2, 3));
-            AddDispenserModule(new DispenserModule(3, 2));
+            AddDispenserModule(new DispenserModule(1, TipPositionF1));
+            AddDispenserModule(new DispenserModule(2, TipPositionL2));
+            AddDispenserModule(new DispenserModule(3, TipPositionL1));
 
             IEnumerable<DispenserModule> dispensers = GetAllDispenserModules();
             foreach (DispenserModule dispenser in dispensers)
@@ -271,14 +271,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         {
             switch (defaultTipPosition)
             {
-                case 1:
-                    return 5;
+                case TipPositionF1:
+                    return TipPositionDefaultF1;
 
-                case 2:
-                    return 6;
+                case TipPositionL1:
+                    return TipPositionDefaultL1;
 
-                case 3:
-                    return 7;
+                case TipPositionL2:
+                    return TipPositionDefaultL2;
 
                 default:
                     throw new ArgumentOutOfRangeException("defaultTipPosition");
@@ -819,7 +819,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// </summary>
         private static TimeSpan GetCycleDuration(int frequency)
         {
-            return new TimeSpan(10000000L / frequency);
+            return new TimeSpan(TimeSpan.TicksPerSecond / frequency);
         }
 
         /// <summary>
@@ -927,7 +927,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 return ">MAX";
             }
 
-            return ConvertToInteger(value, 10).ToString(CultureInfo.InvariantCulture);
+            return ConvertToInteger(value, TemperatureConversionFactor).ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion

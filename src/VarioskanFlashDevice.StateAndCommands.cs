@@ -299,7 +299,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// </summary>
         private void SetIdleStatus()
         {
-            SetCurrentStatus(0, null);
+            SetCurrentStatus(IdleState, null);
         }
 
         /// <summary>

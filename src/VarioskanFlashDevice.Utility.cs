@@ -821,7 +821,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         
         private static bool IsValidTipPosition(int value)
         {
-            return (value >= 1) && (value <= 3);
+            return (value >= TipPositionF1) && (value <= TipPositionL2);
         }
 
         private static void UpdateDispenserInfo(DispenserInfo dispenserInfo, ParsedPar1Arguments parsedArgs, DateTime when)
@@ -896,8 +896,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private static bool IsValidPmtVoltageValue(int value)
         {
-            // Values 0 to 4 are accepted alongside the voltage range.
-            return ((value >= 0) && (value <= 4))
+            // The default and the dynamic range values are accepted alongside the voltage range.
+            return ((value >= DefaultPmtVoltageValue) && (value <= HighDynamicRangeValue))
                    || IsValidPmtVoltage(value);
         }
 
