@@ -365,8 +365,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // not stored.
             if (ConvertToBoolean(decodedAutoCalibrationEnabled))
             {
-                IEnumerable<int> setService = decodedCalibrationMethods.Select(Convert.ToInt32);
-                SetAutoCalibrationMethods(setService);
+                SetAutoCalibrationMethods(decodedCalibrationMethods.Select(Convert.ToInt32));
                 _autoCalibrationEnabled = true;
             }
             else

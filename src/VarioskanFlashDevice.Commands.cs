@@ -241,7 +241,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
             // The iterator reads processingInfo.Context to find its MeasurementState, so Context
             // must be set before ProcessIterativeCommand starts running it.
-            processingInfo.WorkIterator = BrimerelDevice.CreateWorkIterator((state) => DoProcessMeasurement(state), processingInfo);
+            processingInfo.WorkIterator = BrimerelDevice.CreateWorkIterator(DoProcessMeasurement, processingInfo);
 
             processingInfo.Context = measurementState;
 
@@ -277,7 +277,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                 yield return
                     state.StartChildTask(
-                        new TaskCreator<BrimerelDevice.Timeslice>(CreateProcessKineticIterationsTask), processingInfo, measurementState);
+                        CreateProcessKineticIterationsTask, processingInfo, measurementState);
             }
 
             // Warnings gathered across all groups are reported only after the last group, and only

@@ -909,8 +909,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         {
             // Every sensor reports the same value. The ambient temperature is not used in this
             // array.
-            decimal[] temperatures = new decimal[] { temperature, temperature, temperature, temperature };
-            return temperatures;
+            return new decimal[] { temperature, temperature, temperature, temperature };
         }
 
         private static string FormatTemperature(decimal value)

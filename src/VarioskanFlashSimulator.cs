@@ -43,9 +43,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
             else
             {
-                var simulationResults = CreateResultProvider(values);
-
-                ControllerInstance.SetResultProvider(simulationResults);
+                ControllerInstance.SetResultProvider(CreateResultProvider(values));
             }
         }
 
@@ -121,11 +119,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <returns>The new low-level simulator device.</returns>
         protected override ISimulatorDevice CreateSimulatorDevice(int deviceType)
         {
-            var device = new VarioskanFlashDevice(deviceType)
+            return new VarioskanFlashDevice(deviceType)
             {
                 ConfigurationFilePath = GetConfigurationFilePath()
             };
-            return device;
         }
 
         #endregion
