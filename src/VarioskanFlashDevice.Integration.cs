@@ -128,8 +128,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         protected void AddFilterPosition(int position)
         {
-            // This is a list, so the same position can be added twice. Remove then deletes only
-            // the first occurrence, and Contains stays true until all copies are gone.
+            // The positions are kept in a set, so adding the same position twice keeps one copy.
             _filterPositions.Add(position);
         }
 
